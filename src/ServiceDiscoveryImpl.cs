@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Moonlit.DependencyInjection;
-using Moonlit.ServiceDiscovery.Abstractions;
 
 namespace Moonlit.ServiceDiscovery.Abstractions;
 
