@@ -51,17 +51,17 @@ public class ServiceDiscoveryDelegatingHandler : DelegatingHandler
             // A null or empty token leaves any existing Authorization header untouched.
             if (!Equals(token, null) && token.ToString() != "")
             {
-                var ss = token.ToString()!;
+                var tokenText = token.ToString()!;
                 // "Bearer abc" becomes scheme "Bearer", parameter "abc"; anything after a second
                 // space is dropped.
-                if (ss.Split(' ').Length > 1) 
+                if (tokenText.Split(' ').Length > 1) 
                 {
                     request.Headers.Authorization =
-                        new System.Net.Http.Headers.AuthenticationHeaderValue(ss.Split(' ')[0], ss.Split(' ')[1]);
+                        new System.Net.Http.Headers.AuthenticationHeaderValue(tokenText.Split(' ')[0], tokenText.Split(' ')[1]);
                 }
                 else
                 {
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(ss);
+                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(tokenText);
                 }
             }
 

@@ -37,15 +37,15 @@ public class ServiceDiscoveryImpl : IServiceDiscovery, ISingletonDependency, IDi
     {
         // Once a name is cached it is served forever; only Update replaces the list, nothing
         // expires it.
-        if (_services.TryGetValue(serviceName, out var entity)) return entity;
+        if (_services.TryGetValue(serviceName, out var entities)) return entities;
 
         // Concurrent first calls for one name may each hit the resolver; the last result written
         // wins.
-        entity = await _serviceResolver.Resolve(serviceName);
-        Update(serviceName, entity);
-        var s = string.Join(",", entity.Select(x => x.IP + ":" + x.Port));
-        _logger.LogDebug("Update services: " + serviceName + " " + s);
-        return entity;
+        entities = await _serviceResolver.Resolve(serviceName);
+        Update(serviceName, entities);
+        var addresses = string.Join(",", entities.Select(x => x.IP + ":" + x.Port));
+        _logger.LogDebug("Update services: " + serviceName + " " + addresses);
+        return entities;
     }
 
     /// <summary>
