@@ -49,7 +49,7 @@ public class ServiceDiscoveryDelegatingHandler : DelegatingHandler
         {
             var token = _token != null ? await _token() : null;
             // A null or empty token leaves any existing Authorization header untouched.
-            if (!Equals(token, null) && token.ToString() != "")
+            if (token.HasValue && token.ToString() != "")
             {
                 var tokenText = token.ToString()!;
                 // "Bearer abc" becomes scheme "Bearer", parameter "abc"; anything after a second
@@ -81,8 +81,7 @@ public class ServiceDiscoveryDelegatingHandler : DelegatingHandler
                 _logger.LogDebug($"wrap url to {request.RequestUri}");
             }
 
-            var result = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception)
         {
@@ -100,14 +99,12 @@ public class ServiceDiscoveryDelegatingHandler : DelegatingHandler
 
     private async Task<String?> LookupService(string serviceName)
     {
-        var entities = await _serviceDiscovery?.Resolve(serviceName)!;
+        var entities = await _serviceDiscovery.Resolve(serviceName);
         if (entities is not null && entities.Any())
         {
             // Picks a uniformly random instance per lookup; with three instances, Next(3) yields
             // 0, 1 or 2.
-            var rand = new Random();
-            var num = rand.Next(entities.Count());
-            var instance = entities.ElementAt(num);
+            var instance = entities.ElementAt(new Random().Next(entities.Count()));
             return $"{instance.IP}:{instance.Port}";
         }
 
